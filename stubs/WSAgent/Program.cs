@@ -43,8 +43,9 @@ app.Run(async context =>
          await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "Agent Closing Connection", CancellationToken.None);
          return;
       }
-      Console.WriteLine("WSAgent message, Bytes: " + message.Length + ": " + Encoding.UTF8.GetString(message.ToArray()));
-      await ws.SendAsync(message.ToArray(), result.MessageType, true, CancellationToken.None);
+      byte[] data = message.ToArray();
+      Console.WriteLine("WSAgent message, Bytes: " + data.Length + ": " + Encoding.UTF8.GetString(data));
+      await ws.SendAsync(data, result.MessageType, true, CancellationToken.None);
    }
 });
 app.Run();
