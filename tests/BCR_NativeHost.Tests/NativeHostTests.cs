@@ -99,6 +99,19 @@ namespace BCR_NativeHost.Tests
             input.Flush();
             Assert.True(host.WaitForExit(30000));
             Assert.Equal(0, host.ExitCode);
+
+            // An agent lost mid-session is a receive error: the host must not crash, and ends with -1 at end of stdin.
+            host = Start(Host, new string[0], pem);
+            host.StandardInput.BaseStream.Write(BitConverter.GetBytes(2));
+            host.StandardInput.Write("{}");
+            host.StandardInput.Flush();
+            await host.StandardOutput.BaseStream.ReadExactlyAsync(new byte[6]);
+            agent.Kill();
+            agent.WaitForExit();
+            Thread.Sleep(2000);
+            host.StandardInput.Close();
+            Assert.True(host.WaitForExit(30000));
+            Assert.Equal(255, host.ExitCode);
          }
          finally
          {

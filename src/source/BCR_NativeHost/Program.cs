@@ -92,7 +92,7 @@ namespace BCR_NativeHost
 
             if (task.Status == TaskStatus.RanToCompletion)
             {
-               Thread _iThread = new Thread(async () =>
+               Thread _iThread = new Thread(() =>
                {
                   ArraySegment<byte> buffer = new ArraySegment<byte>(new byte[5120]);
                   WebSocketReceiveResult result = null;
@@ -102,7 +102,15 @@ namespace BCR_NativeHost
                   while (ws.State == WebSocketState.Open)
                   {
                      Log("C2HThread waiting for WS message");
-                     result = await ws.ReceiveAsync(buffer, CancellationToken.None);
+                     try
+                     {
+                        result = ws.ReceiveAsync(buffer, CancellationToken.None).GetAwaiter().GetResult();
+                     }
+                     catch (Exception e)
+                     {
+                        Log("C2HThread WS receive error: " + e.Message);
+                        break;
+                     }
                      if (result.Count > 0)
                      {
                         Log("C2HThread WS message, Bytes: " + result.Count.ToString());
