@@ -92,7 +92,7 @@ namespace BCR_NativeHost
 
             if (task.Status == TaskStatus.RanToCompletion)
             {
-               Thread _iThread = new Thread(() =>
+               Thread receiveThread = new Thread(() =>
                {
                   ArraySegment<byte> buffer = new ArraySegment<byte>(new byte[5120]);
                   WebSocketReceiveResult result = null;
@@ -144,7 +144,7 @@ namespace BCR_NativeHost
                      messageLength = 0;
                   }
                });
-               _iThread.Start();
+               receiveThread.Start();
 
                byte[] headerBuffer = new byte[4];
                while (true)
@@ -174,7 +174,7 @@ namespace BCR_NativeHost
                Log("NHMRead, Closing WS connection");
                ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "Client Closing Connection", CancellationToken.None).Wait();
                Log("NHMRead, waiting for WS thread to finish");
-               _iThread.Join();
+               receiveThread.Join();
                Log("NHMRead, Exiting NHM Application");
             }
          }
