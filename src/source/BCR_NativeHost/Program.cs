@@ -13,7 +13,7 @@ namespace BCR_NativeHost
       static Stream Input = Console.OpenStandardInput();
       static Stream Output = Console.OpenStandardOutput();
 
-      static bool BlockingRead(System.IO.Stream stream, byte[] msgBytes)
+      static bool BlockingRead(Stream stream, byte[] msgBytes)
       {
          Log("Blocking Read:Enter, Bytes: " + msgBytes.Length.ToString());
          int bytesRead = 0;
@@ -30,7 +30,7 @@ namespace BCR_NativeHost
          return true;
       }
 
-      static byte[] ReadMessage(System.IO.Stream stream, UInt32 length)
+      static byte[] ReadMessage(Stream stream, UInt32 length)
       {
          byte[] chunk = new byte[Math.Min(length, 65536u)];
          using (MemoryStream ms = new MemoryStream())
