@@ -38,7 +38,7 @@ namespace BCR_NativeHost
             long remaining = length;
             while (remaining > 0)
             {
-               int res = stream.Read(chunk, 0, (int)Math.Min(remaining, (long)chunk.Length));
+               int res = stream.Read(chunk, 0, (int)Math.Min(remaining, chunk.Length));
                Log("Message Read:Bytes Read:: " + res.ToString());
                if (res <= 0)
                {
