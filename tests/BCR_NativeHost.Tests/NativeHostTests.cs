@@ -102,9 +102,10 @@ namespace BCR_NativeHost.Tests
 
             // An agent lost mid-session is a receive error: the host must not crash, and ends with -1 at end of stdin.
             host = Start(Host, new string[0], pem);
-            host.StandardInput.BaseStream.Write(BitConverter.GetBytes(2));
-            host.StandardInput.Write("{}");
-            host.StandardInput.Flush();
+            input = host.StandardInput.BaseStream;
+            input.Write(BitConverter.GetBytes(2));
+            input.Write("{}"u8);
+            input.Flush();
             await host.StandardOutput.BaseStream.ReadExactlyAsync(new byte[6]);
             agent.Kill();
             agent.WaitForExit();
